@@ -171,7 +171,7 @@ namespace SolleRa.Ftp
                     if (!string.IsNullOrWhiteSpace(_config.Encoding))
                         _client.Encoding = System.Text.Encoding.GetEncoding(_config.Encoding);
 
-                    _client.Config.DataConnectionType = _config.TransferMode == FtpTransferMode.Active ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.PASV;
+                    _client.Config.DataConnectionType = _config.TransferMode == FtpTransferMode.Active ? FtpDataConnectionType.PORT : FtpDataConnectionType.PASV;
 
                     // Performs the network connect and login; any failure jumps to the catch
                     // below.
@@ -643,7 +643,7 @@ namespace SolleRa.Ftp
                 ConnectTimeout = _config.ConnectTimeout * 1000,
                 ReadTimeout = _config.ReadTimeout * 1000,
                 RetryAttempts = _config.RetryAttempts,
-                DataConnectionType = _config.TransferMode == FtpTransferMode.Active ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.PASV,
+                DataConnectionType = _config.TransferMode == FtpTransferMode.Active ? FtpDataConnectionType.PORT : FtpDataConnectionType.PASV,
             };
         }
 
