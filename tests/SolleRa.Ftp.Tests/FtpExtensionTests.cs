@@ -4,20 +4,17 @@ using Xunit;
 namespace SolleRa.Ftp.Tests
 {
     [Collection("ftp")]
-    public class FtpExtensionTests : IDisposable
+    public class FtpExtensionTests
     {
         private readonly FtpServer _server;
-        private readonly string _local = Directory.CreateTempSubdirectory("sollera-local-").FullName;
 
         public FtpExtensionTests(FtpServer server) => _server = server;
-
-        public void Dispose() => Directory.Delete(_local, true);
 
         [Fact]
         public void FileHelpers_UploadExistsSizeDownloadDelete()
         {
             var folder = _server.Folder("ext");
-            var source = Path.Combine(_local, "a.txt");
+            var source = Path.Combine(_server.Scratch, "a.txt");
             File.WriteAllText(source, "12345");
             using var client = Ftp.Create(_server.Config());
 
@@ -25,7 +22,7 @@ namespace SolleRa.Ftp.Tests
             Assert.Throws<FileNotFoundException>(() => FtpExtension.UploadFile(client, source + ".missing", folder + "/b.txt"));
             Assert.True(FtpExtension.FileExists(client, folder + "/a.txt"));
             Assert.Equal(5, FtpExtension.GetFileSize(client, folder + "/a.txt"));
-            var target = Path.Combine(_local, "x", "y", "a.txt");
+            var target = Path.Combine(_server.Scratch, "x", "y", "a.txt");
             Assert.True(FtpExtension.DownloadFile(client, target, folder + "/a.txt"));
             Assert.Equal("12345", File.ReadAllText(target));
 

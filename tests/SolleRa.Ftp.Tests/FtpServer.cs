@@ -50,6 +50,11 @@ namespace SolleRa.Ftp.Tests
         public string Root { get; } = Directory.CreateTempSubdirectory("sollera-ftp-").FullName;
 
         /// <summary>
+        /// 测试用的本地目录（不在服务器共享目录里）
+        /// </summary>
+        public string Scratch { get; } = Directory.CreateTempSubdirectory("sollera-local-").FullName;
+
+        /// <summary>
         /// 服务器日志中含有 text 的行数
         /// </summary>
         public int Count(string text) => _log.Count(line => line.Contains(text));
@@ -81,8 +86,9 @@ namespace SolleRa.Ftp.Tests
             if (!_process.HasExited)
                 _process.Kill(true);
             _process.WaitForExit();
-            if (Directory.Exists(Root))
-                Directory.Delete(Root, true);
+            foreach (var folder in new[] { Root, Scratch })
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
         }
 
         private static int FreePort()

@@ -6,18 +6,15 @@ using Xunit;
 namespace SolleRa.Ftp.Tests
 {
     [Collection("ftp")]
-    public class FtpTests : IDisposable
+    public class FtpTests
     {
         private readonly FtpServer _server;
-        private readonly string _local = Directory.CreateTempSubdirectory("sollera-local-").FullName;
 
         public FtpTests(FtpServer server) => _server = server;
 
-        public void Dispose() => Directory.Delete(_local, true);
-
         private string LocalFile(string name, string text)
         {
-            var path = Path.Combine(_local, name);
+            var path = Path.Combine(_server.Scratch, name);
             File.WriteAllText(path, text);
             return path;
         }
@@ -169,8 +166,8 @@ namespace SolleRa.Ftp.Tests
 
             var before = _server.Count(command);
             ftp.UploadFile(LocalFile("mode.txt", mode.ToString()));
-            ftp.DownloadFile("mode.txt", Path.Combine(_local, "back", "mode.txt"));
-            Assert.Equal(mode.ToString(), File.ReadAllText(Path.Combine(_local, "back", "mode.txt")));
+            ftp.DownloadFile("mode.txt", Path.Combine(_server.Scratch, "back", "mode.txt"));
+            Assert.Equal(mode.ToString(), File.ReadAllText(Path.Combine(_server.Scratch, "back", "mode.txt")));
             Assert.Equal(before + 2, _server.Count(command));
         }
 
@@ -192,7 +189,7 @@ namespace SolleRa.Ftp.Tests
             using var ftp = new Ftp(_server.Config());
             ftp.Disconnect();
             Assert.Throws<ArgumentException>(() => ftp.UploadFile(" "));
-            Assert.Throws<FileNotFoundException>(() => ftp.UploadFile(Path.Combine(_local, "missing.txt")));
+            Assert.Throws<FileNotFoundException>(() => ftp.UploadFile(Path.Combine(_server.Scratch, "missing.txt")));
             Assert.Throws<ArgumentException>(() => ftp.DownloadFile(""));
             Assert.Throws<ArgumentException>(() => ftp.DeleteFile(""));
             Assert.Throws<ArgumentException>(() => ftp.FileExists(""));
@@ -210,7 +207,7 @@ namespace SolleRa.Ftp.Tests
             using var ftp = new Ftp(_server.Config(folder));
 
             var cwd = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(_local);
+            Directory.SetCurrentDirectory(_server.Scratch);
             try
             {
                 Assert.True(ftp.DownloadFile(folder + "/r.csv"));
@@ -219,11 +216,11 @@ namespace SolleRa.Ftp.Tests
             {
                 Directory.SetCurrentDirectory(cwd);
             }
-            Assert.Equal("remote", File.ReadAllText(Path.Combine(_local, "r.csv")));
+            Assert.Equal("remote", File.ReadAllText(Path.Combine(_server.Scratch, "r.csv")));
 
-            await ftp.DownloadFileAsync("r.csv", Path.Combine(_local, "p", "q", "r.csv"));
-            Assert.Equal("remote", File.ReadAllText(Path.Combine(_local, "p", "q", "r.csv")));
-            Assert.Throws<FtpException>(() => ftp.DownloadFile("missing.csv", Path.Combine(_local, "m.csv")));
+            await ftp.DownloadFileAsync("r.csv", Path.Combine(_server.Scratch, "p", "q", "r.csv"));
+            Assert.Equal("remote", File.ReadAllText(Path.Combine(_server.Scratch, "p", "q", "r.csv")));
+            Assert.Throws<FtpException>(() => ftp.DownloadFile("missing.csv", Path.Combine(_server.Scratch, "m.csv")));
         }
 
         [Fact]
