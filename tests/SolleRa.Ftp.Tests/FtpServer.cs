@@ -91,7 +91,7 @@ namespace SolleRa.Ftp.Tests
                     Directory.Delete(folder, true);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

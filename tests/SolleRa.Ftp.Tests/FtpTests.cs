@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using FluentFTP;
 using Xunit;
 
@@ -45,12 +43,8 @@ namespace SolleRa.Ftp.Tests
         [Fact]
         public void Constructor_ThrowsFtpExceptionWhenUnreachableOrLoginFails()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             var unreachable = _server.Config();
-            unreachable.Port = closedPort;
+            unreachable.Port = FtpServer.FreePort();
             unreachable.RetryAttempts = 0;
             Assert.Throws<FtpException>(() => new Ftp(unreachable));
 
