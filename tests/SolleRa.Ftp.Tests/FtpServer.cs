@@ -26,7 +26,7 @@ namespace SolleRa.Ftp.Tests
             // -D 让服务器把收到的每条命令写进日志，测试据此判断 NOOP、PORT、PASV 是否发出
             var start = new ProcessStartInfo("/usr/bin/python3",
                 $"-u -m pyftpdlib -D -i {Host} -p {Port} -w -u {User} -P {Password} -d {Root}")
-            { RedirectStandardError = true, RedirectStandardOutput = true };
+            { RedirectStandardError = true };
             _process = Process.Start(start)!;
             _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _log.Enqueue(e.Data); };
             _process.BeginErrorReadLine();
