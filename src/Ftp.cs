@@ -156,8 +156,9 @@ namespace SolleRa.Ftp
                 // becomes 30000.
                 var config = CreateFluentFtpConfig();
 
-                // A new client is created on every real connect, replacing the reference any
-                // earlier caller of Client may still hold.
+                // A new client is created on every real connect; the earlier, unconnected one is
+                // disposed, so a reference any earlier caller of Client still holds is disposed too.
+                _client?.Dispose();
                 _client = new FtpClient(_config.Host, _config.Username, _config.Password, _config.Port);
 
                 try
@@ -662,10 +663,19 @@ namespace SolleRa.Ftp
 
             var ftp = new FtpClient(config.Host, config.Username, config.Password, config.Port);
 
-            if (!string.IsNullOrWhiteSpace(config.Encoding))
-                ftp.Encoding = System.Text.Encoding.GetEncoding(config.Encoding);
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(config.Encoding))
+                    ftp.Encoding = System.Text.Encoding.GetEncoding(config.Encoding);
 
-            ftp.Connect();
+                ftp.Connect();
+            }
+            catch
+            {
+                // A client that failed to connect is disposed before the error goes on.
+                ftp.Dispose();
+                throw;
+            }
 
             return ftp;
         }
