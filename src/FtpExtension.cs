@@ -8,7 +8,6 @@ using FluentFTP;
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace SolleRa.Ftp
 {
